@@ -120,6 +120,10 @@ class MyForm : Form
                 lastClipboardText = currentText;
             }
         }
+        else
+        {
+            isFirstRun = false; // With no text at start the first tick has nothing to record, but it still ends the first run.
+        }
     }
 
     // **右クリックした項目だけを選択**
