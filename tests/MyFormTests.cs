@@ -56,8 +56,8 @@ public class MyFormTests
     static IEnumerable<Control> All(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 
-    // Clicks the menu item and, in the file dialog it opens, chooses the path, or cancels for null.
-    static void ChooseFile(Form form, string menu, string item, string path)
+    // Clicks the ファイル menu item and, in the file dialog it opens, chooses the path, or cancels for null.
+    static void ChooseFile(Form form, string item, string path)
     {
         var timer = new Timer { Interval = 300 };
         timer.Tick += (sender, e) =>
@@ -74,7 +74,7 @@ public class MyFormTests
             dialog.AcceptButton.PerformClick();
         };
         timer.Start();
-        Menu(form, menu, item).PerformClick();
+        Menu(form, "ファイル", item).PerformClick();
         timer.Dispose();
     }
 
@@ -139,7 +139,7 @@ public class MyFormTests
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
         using (var form = StartWith("one", "two"))
         {
-            ChooseFile(form, "ファイル", "名前を付けて保存", path);
+            ChooseFile(form, "名前を付けて保存", path);
             Assert.Equal(new[] { "one", "two" }, File.ReadAllLines(path));
         }
     }
@@ -151,7 +151,7 @@ public class MyFormTests
         File.WriteAllLines(path, new[] { "x", "y", "x" });
         using (var form = StartWith("old"))
         {
-            ChooseFile(form, "ファイル", "ファイルを開く", path);
+            ChooseFile(form, "ファイルを開く", path);
             Assert.Equal(new[] { "x", "y", "x" }, Rows(form));
         }
     }
@@ -161,7 +161,7 @@ public class MyFormTests
     {
         using (var form = StartWith("old"))
         {
-            ChooseFile(form, "ファイル", "ファイルを開く", null);
+            ChooseFile(form, "ファイルを開く", null);
             Assert.Equal(new[] { "old" }, Rows(form));
         }
     }
