@@ -69,9 +69,10 @@ class MyForm : Form
         // **`WM_CLIPBOARDUPDATE` の代わりにポーリング方式**
         clipboardTimer = new System.Windows.Forms.Timer();
         // The timer runs on the UI thread, so each tick can touch the clipboard and the list
-        // directly; a new copy shows up within about one second.
+        // directly; a new copy shows up within about one second. A tick that finds the clipboard
+        // held open by another program is skipped, and the next one tries again.
         clipboardTimer.Interval = 1000; // 1秒ごとにクリップボードをチェック
-        clipboardTimer.Tick += CheckClipboard;
+        clipboardTimer.Tick += (s, e) => { try { CheckClipboard(s, e); } catch (System.Runtime.InteropServices.ExternalException) { } };
         clipboardTimer.Start();
     }
 

@@ -93,14 +93,17 @@ public class MyFormTests
     }
 
     [Fact]
-    public void FirstCopyIsListedWhenThereWasNoTextAtStart()
+    public void FirstCopyJoinsLoadedLinesWhenThereWasNoTextAtStart()
     {
+        var path = Path.GetTempFileName();
+        File.WriteAllLines(path, new[] { "loaded" });
         Clipboard.Clear();
         using (var form = Start())
         {
+            ChooseFile(form, "ファイルを開く", path);
             Clipboard.SetText("alpha");
             Pump();
-            Assert.Equal(new[] { "alpha" }, Rows(form));
+            Assert.Equal(new[] { "loaded", "alpha" }, Rows(form));
         }
     }
 
